@@ -1,0 +1,55 @@
+using CalveRio.Helpers.Hardware;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using static CalveRio.Helpers.Functions.SelrafenFunctions;
+
+namespace CalveRio.Helpers.Pipeline;
+
+/// <summary>
+/// Represents a one-way external valve without any automatic control, used for
+/// controlling water intake/outtake from a source/sink.
+/// </summary>
+/// <param name="label">The label of the valve</param>
+/// <param name="x">The x position of the center of the valve in mm</param>
+/// <param name="y">The y position of the center of the valve in mm</param>
+/// <param name="orientation">
+/// How to rotate the rendering of the valve
+/// </param>
+/// <param name="cbOpen">A callback providing the state of the valve output relay</param>
+public class ExternalValve(string label, double x, double y, int orientation,
+    Func<bool?> cbOpen) : Valve(x, y, orientation, cbOpen)
+{
+    public override string Label { get; } = label;
+
+    public override void Update(bool isHovering, bool isPressed)
+    {
+        if (_text != null)
+            _text.Visibility = isHovering || (App.Plant?.ManualControlMode ?? false)
+                ? Visibility.Visible : Visibility.Hidden;
+
+        if (_triangles != null)
+        {
+            if (IsOpen)
+                _triangles.Fill = !IsOpen ? Highlight ?? Brushes.DarkGray : SelrafenBrushes.Green;
+            else _triangles.Fill = SelrafenBrushes.Red;
+        }
+
+        if (!IsClosed)
+        {
+            if (_topLine != null)
+                _topLine.Points[1] = _middlePoints.Item2.Item1;
+            if (_bottomLine != null)
+                _bottomLine.Points[1] = _middlePoints.Item2.Item2;
+        }
+        else
+        {
+            if (_topLine != null)
+                _topLine.Points[1] = _middlePoints.Item1.Item1;
+            if (_bottomLine != null)
+                _bottomLine.Points[1] = _middlePoints.Item1.Item2;
+        }
+    }
+}
