@@ -95,7 +95,7 @@ public partial class App : System.Windows.Application
 			var availableUpdate = await Helpers.UpdateService.GetLatestInstallerUrl(Config.UpdateUrl);
 			if (availableUpdate != null && new Version(availableUpdate.Value.Version) > Version)
 			{
-				var updateDialog = new Dialogs.UpdateDialog(availableUpdate.Value.Version, availableUpdate.Value.Url, availableUpdate.Value.FileSize);
+				var updateDialog = new Dialogs.UpdateDialog(availableUpdate.Value.Version, availableUpdate.Value.Link, availableUpdate.Value.Size);
 				updateDialog.Owner = Current.MainWindow;
 				if (updateDialog.ShowDialog() == true)
 				{

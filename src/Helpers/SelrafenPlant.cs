@@ -1,6 +1,6 @@
 using CalveRio.Helpers.Pipeline;
 using CalveRio.Helpers.Plc;
-using CalveRio.Helpers.Plc.T1;
+using static CalveRio.Helpers.Plc.T1;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

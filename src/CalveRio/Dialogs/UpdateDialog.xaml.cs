@@ -1,4 +1,5 @@
 using CalveRio.Helpers;
+using System.IO;
 using System.Windows;
 
 namespace CalveRio.Dialogs;

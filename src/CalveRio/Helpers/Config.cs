@@ -1,6 +1,6 @@
 using System.Windows;
 using Microsoft.Extensions.Configuration;
-using SelrafenPlant;
+using static CalveRio.Helpers.SelrafenPlant;
 
 namespace CalveRio.Helpers
 {

@@ -1,5 +1,5 @@
 using System.Drawing;
-using SelrafenPlant;
+using static CalveRio.Helpers.SelrafenPlant;
 
 namespace CalveRio.Helpers
 {

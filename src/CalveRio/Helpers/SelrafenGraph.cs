@@ -553,7 +553,7 @@ public class SelrafenGraph : Graph
     }
 
 
-    public static void ColorPipesAdjacientToPath(Path path, Brush color1, MotorState flowArrows, Brush color2)
+    public static void ColorPipesAdjacientToPath(Path path, Brush color1, MotorState flowArrows = MotorState.Halt, Brush? color2 = null)
     {
         Brush current = color1;
         double flowOffset = 0;
@@ -571,7 +571,7 @@ public class SelrafenGraph : Graph
             }
             visited.Add(edge);
             if (node is Pump)
-                current = color2;
+                current = color2 ?? color1;
             foreach ((INode _, IEdge nextEdge, bool _, INode _) in TraverseSubgraph(node,
                          n => n is Valve || n is ISink || n is Pump, visited))
                 nextEdge.Highlight = current;

@@ -30,8 +30,8 @@ public class CenterValve : INode
         CenterY = y;
         Label = label;
         CallbackIsOpen = cbOpen;
-        Inputs = [];
-        Outputs = [];
+        Inputs = new HashSet<IEdge>();
+        Outputs = new HashSet<IEdge>();
     }
 
     public void Draw(Canvas canvas)

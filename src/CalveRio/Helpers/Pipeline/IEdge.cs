@@ -25,7 +25,7 @@ public interface IEdge
     /// false = end -> start
     /// null = not flowing
     /// </summary>
-    (bool direction, double velocity)? Flow { get; set; }
+    (bool IsForward, double Position)? Flow { get; set; }
 
     double FlowLength { get; }
 

@@ -2,8 +2,7 @@
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using CalveRio.Controls;
-using static CalveRio.Controls.Graph;
+using static CalveRio.Helpers.Pipeline.Graph;
 using Point = System.Windows.Point;
 
 namespace CalveRio.Helpers.Pipeline;

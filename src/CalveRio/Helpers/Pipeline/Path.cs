@@ -1,8 +1,6 @@
-using CalveRio.Helpers.Graph;
-
 namespace CalveRio.Helpers.Pipeline;
 
-public record struct Path(INode Start, (IEdge, INode)[] Hops) {
+public record struct Path(INode Start, (IEdge Edge, INode Node)[] Hops) {
     public readonly int Bends {
         get => Hops
             .Sum(h => (h.Item2 is Valve or PipeJoin ? 0 : 1)

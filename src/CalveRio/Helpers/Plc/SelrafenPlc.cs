@@ -2,15 +2,6 @@ using System.IO.Ports;
 
 namespace CalveRio.Helpers.Plc;
 
-public enum FillState
-{
-    Empty,
-    Quarter,
-    Half,
-    ThreeQuarters,
-    Full
-};
-
 /// <summary>
 /// PLC interface for all input and output, with interlocked switching and sensor state evaluation.
 /// </summary>

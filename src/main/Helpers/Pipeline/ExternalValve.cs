@@ -1,10 +1,8 @@
-using CalveRio.Helpers.Hardware;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using static CalveRio.Helpers.Functions.SelrafenFunctions;
 
 namespace CalveRio.Helpers.Pipeline;
 

@@ -1,4 +1,3 @@
-using CalveRio.Helpers.Hardware;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -130,6 +129,29 @@ internal sealed class FlowArrows
         };
         _layer.Children.Add(arrow);
         return arrow;
+    }
+
+    /// <summary>
+    /// Places an arrow at distance <paramref name="t"/> in mm along the path, pointing along
+    /// the segment it lies on, in px.
+    /// </summary>
+    /// <param name="arrow">The arrow, drawn around the origin and pointing along +x</param>
+    /// <param name="t">The distance along the path in mm</param>
+    private void SetPosition(Polygon arrow, double t)
+    {
+        int i = 0;
+        for (; i < _points.Length - 2; i++)
+        {
+            double segment = GetLength(_points[i], _points[i + 1]);
+            if (t < segment) break;
+            t -= segment;
+        }
+        Vector dir = Normalize(_points[i], _points[i + 1]);
+        Point p = _points[i] + dir * t;
+        Matrix m = new(dir.X, dir.Y, -dir.Y, dir.X, 0, 0);
+        m.Scale(_scale, _scale);
+        m.Translate(p.X * _scale, p.Y * _scale);
+        arrow.RenderTransform = new MatrixTransform(m);
     }
 
     /// <summary>

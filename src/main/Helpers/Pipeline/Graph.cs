@@ -1,4 +1,3 @@
-using CalveRio.Helpers.Hardware;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,13 +25,15 @@ public class Graph
     /// as opposed to horizontally.
     /// </param>
     /// <param name="label">The label to draw for the pipe above its highest corner</param>
+    /// <param name="isTwoWay">Registers the pipe in both directions, as <c>CreateTwoWayPipe</c> does</param>
     public Pipe CreatePipe(INode start, INode end, bool verticalFirst = false, string? label = null,
-        double? labelOffsetX = null)
+        double? labelX = null, bool isTwoWay = false)
     {
         Nodes.Add(start); Nodes.Add(end);
-        Pipe pipe = new(start, end, label, verticalFirst, false, labelOffsetX);
+        Pipe pipe = new(start, end, label, verticalFirst, isTwoWay, labelX);
         start.Outputs.Add(pipe);
         end.Inputs.Add(pipe);
+        if (isTwoWay) { start.Inputs.Add(pipe); end.Outputs.Add(pipe); }
         Edges.Add(pipe);
         return pipe;
     }
