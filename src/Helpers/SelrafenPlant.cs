@@ -265,7 +265,7 @@ namespace CalveRio.Helpers
 							App.Config.PlcSensorDelayOpen * 1000,
 							App.Config.PlcSensorDelayClose * 1000,
 							App.Config.PlcSensorDelayMW * 1000,
-							FillState.Half,
+							App.Config.PlcAutoStirrer,
 							Parity.Odd
 						);
 
