@@ -5,7 +5,8 @@ namespace CalveRio.Tests;
 
 public class ClearanceTests : PlcTest
 {
-    private const ushort MW1AboveHalf = 0b010, MW1AboveQuarter = 0b100, MW1AboveAlmostFull = 0b001;
+    // RW014 bits 0–2 (MW1 level sensors) and the level that SelrafenState makes of them
+    private const ushort MW1ThreeQuarter = 0b010, MW1Quarter = 0b100, MW1Full = 0b001;
 
     /// <summary>MP1 from MW1 to press 1: V1, V6, V51 open, the rest of that mask closed.</summary>
     private void OpenPathMP1ToPress1()
@@ -18,7 +19,7 @@ public class ClearanceTests : PlcTest
     [Fact]
     public async Task StartMP1Forward_WithPathAndMW1Filled_StartsPumpAndStirrer()
     {
-        StandIn["RW014"] = MW1AboveHalf;
+        StandIn["RW014"] = MW1ThreeQuarter;
         var plc = await Connect();
         OpenPathMP1ToPress1();
         await plc.Update();
@@ -33,7 +34,7 @@ public class ClearanceTests : PlcTest
     [Fact]
     public async Task StartMP1Forward_BelowAutoStirrer_LeavesStirrerOff()
     {
-        StandIn["RW014"] = MW1AboveQuarter;
+        StandIn["RW014"] = MW1Quarter;
         var plc = await Connect();
         OpenPathMP1ToPress1();
         await plc.Update();
@@ -53,7 +54,7 @@ public class ClearanceTests : PlcTest
         var error = Assert.Throws<NoClearanceException>(plc.StartMP1Forward);
         Assert.Equal("MP1 hat keine Freigabe", error.Message);
 
-        StandIn["RW014"] = MW1AboveHalf | 0b0100_0000;   // press 1 without clearance
+        StandIn["RW014"] = MW1ThreeQuarter | 0b0100_0000;   // press 1 without clearance
         await plc.Update();
         Assert.Throws<NoClearanceException>(plc.StartMP1Forward);
         Assert.False(plc.MP1_WantActive);
@@ -62,7 +63,7 @@ public class ClearanceTests : PlcTest
     [Fact]
     public async Task StartMP1Forward_PathWantedNotYetOpen_WaitsThenStartsOnUpdate()
     {
-        StandIn["RW014"] = MW1AboveHalf;
+        StandIn["RW014"] = MW1ThreeQuarter;
         var plc = await Connect(sensorDelayOpenMs: 250);   // 3 readings
         OpenPathMP1ToPress1();
         await plc.Update();
@@ -89,7 +90,7 @@ public class ClearanceTests : PlcTest
         plc.StartMP1Forward();                  // MW1 empty
         Assert.Equal(MotorState.Forward, plc.State.MP1_State);
 
-        StandIn["RW014"] = MW1AboveHalf;
+        StandIn["RW014"] = MW1ThreeQuarter;
         plc.OverrideDryRunClearances = false;
         plc.StopMP1();
         plc.CloseV(1);
@@ -119,12 +120,12 @@ public class ClearanceTests : PlcTest
     [Fact]
     public async Task Update_StopsStirrer_WhenLevelFallsBelowAutoStirrer()
     {
-        StandIn["RW014"] = MW1AboveHalf;
+        StandIn["RW014"] = MW1ThreeQuarter;
         var plc = await Connect();
         plc.StartStirrerMW1();
         await plc.Update();
 
-        StandIn["RW014"] = MW1AboveQuarter;
+        StandIn["RW014"] = MW1Quarter;
         await plc.Update();
         Assert.False(plc.State.MW1_Stirrer_IsActive);
         await plc.Update();
@@ -134,7 +135,7 @@ public class ClearanceTests : PlcTest
     [Fact]
     public async Task Update_StopsTroughAuger_WhenSelectedMWIsFull()
     {
-        StandIn["RW014"] = MW1AboveHalf;
+        StandIn["RW014"] = MW1ThreeQuarter;
         var plc = await Connect();
         plc.SelectMW1();
         plc.StartRebler();
@@ -143,7 +144,7 @@ public class ClearanceTests : PlcTest
         await plc.Update();
         Assert.True(plc.State.TroughAuger_IsActive);
 
-        StandIn["RW014"] = MW1AboveAlmostFull;
+        StandIn["RW014"] = MW1Full;
         await plc.Update();
         Assert.False(plc.State.TroughAuger_IsActive);
     }
