@@ -19,7 +19,7 @@ public partial class App : System.Windows.Application
 	public static readonly string TempPath = Path.Combine(
 			Path.GetTempPath(),
 			"Anlagensteuerung Selrafen");
-	public static Helpers.Config Config { get; private set; } = new(ConfigPath);
+	public static Helpers.Config Config { get; private set; } = null!;
 	public static Version Version { get; private set; } = new();
 
 	public static Helpers.SelrafenPlant Plant = null!;
@@ -33,10 +33,7 @@ public partial class App : System.Windows.Application
 		Directory.CreateDirectory(DataPath);
 		MainDispatcher = Dispatcher;
 		string[] args = Environment.GetCommandLineArgs();
-		if (args.Length >= 2)
-		{
-			Config = new(Path.GetFullPath(args[1]));
-		}
+		Config = new(args.Length >= 2 ? Path.GetFullPath(args[1]) : ConfigPath);
 	}
 
 	protected override async void OnStartup(StartupEventArgs evt)

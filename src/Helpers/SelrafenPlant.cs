@@ -504,7 +504,7 @@ namespace CalveRio.Helpers
 
 			UpdateMotorKeys(k,
 				ShortcutKey.START_WASTE_DISPOSAL, ShortcutKey.STOP_WASTE_DISPOSAL, ShortcutKey.TOGGLE_WASTE_DISPOSAL, ShortcutKey.INDICATE_WASTE_DISPOSAL,
-				true, State.WasteDisposal_IsActive, State.WasteDisposal_IsConsistent);
+				State.WasteDisposal_IsActive, true, State.WasteDisposal_IsConsistent);
 
 			UpdateMwSelectKeys(k,
 				ShortcutKey.SELECT_MW1, ShortcutKey.INDICATE_MW1_SELECTED,

@@ -15,27 +15,19 @@ public static class UpdateService
 {
 	public static async Task<(string Version, string Link, long Size)?> GetLatestInstallerUrl(string feedUrl)
 	{
-		try
+		using HttpClient client = new()
 		{
-			using HttpClient client = new()
-			{
-				Timeout = TimeSpan.FromSeconds(5)
-			};
-			client.DefaultRequestHeaders.UserAgent.Clear();
-			client.DefaultRequestHeaders.UserAgent.ParseAdd($"CalveRio/{App.Version} ({Environment.MachineName}, {Environment.OSVersion})");
-			client.DefaultRequestHeaders.Accept.Clear();
-			client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-			using HttpResponseMessage res = await client.GetAsync(feedUrl);
-			if (!res.IsSuccessStatusCode)
-				return null;
-			JsonArray data = JsonNode.Parse(await res.Content.ReadAsStringAsync())!["data"]!.AsArray();
-			JsonNode latest = data[^1]!;
-			return (latest["version"]!.GetValue<string>(), latest["url"]!.GetValue<string>(), latest["size"]!.GetValue<long>());
-		}
-		catch
-		{
-			return null;
-		}
+			Timeout = TimeSpan.FromSeconds(5)
+		};
+		client.DefaultRequestHeaders.UserAgent.Clear();
+		client.DefaultRequestHeaders.UserAgent.ParseAdd($"CalveRio/{App.Version} ({Environment.MachineName}, {Environment.OSVersion})");
+		client.DefaultRequestHeaders.Accept.Clear();
+		client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+		using HttpResponseMessage res = await client.GetAsync(feedUrl);
+		res.EnsureSuccessStatusCode();
+		JsonArray data = JsonNode.Parse(await res.Content.ReadAsStringAsync())!["data"]!.AsArray();
+		JsonNode latest = data[^1]!;
+		return (latest["version"]!.GetValue<string>(), latest["url"]!.GetValue<string>(), latest["size"]!.GetValue<long>());
 	}
 
 	public static async Task DownloadInstaller(string url, string filename, IProgress<double>? progress = null, CancellationToken cancellationToken = default)

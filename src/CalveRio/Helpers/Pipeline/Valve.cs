@@ -82,7 +82,7 @@ public abstract class Valve : INode
 
     public void Scale(double scale)
     {
-        var border = Graph.ToBorder(scale);
+        var border = Graph.ToBorder(scale) / scale;
 
         if ((Orientation == 0) || (Orientation == 2))
         {
@@ -141,9 +141,9 @@ public abstract class Valve : INode
             );
         }
 
-        _triangles!.StrokeThickness = border;
-        _topLine!.StrokeThickness = border;
-        _bottomLine!.StrokeThickness = border;
+        _triangles!.StrokeThickness = border * scale;
+        _topLine!.StrokeThickness = border * scale;
+        _bottomLine!.StrokeThickness = border * scale;
 
         _text!.Width = 40;
         _text!.Height = 16;
