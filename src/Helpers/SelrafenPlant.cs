@@ -9,6 +9,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace CalveRio.Helpers
 {
@@ -243,11 +244,11 @@ namespace CalveRio.Helpers
 
 			Update += UpdateKeyboardBacklights;
 
-			ReconnectThread = new Thread(ReconnectLoop);
+			ReconnectThread = new Thread(p => ReconnectLoop(p).Wait());
 			ReconnectThread.Start();
 		}
 
-		protected async void ReconnectLoop(object parameters)
+		protected async Task ReconnectLoop(object parameters)
 		{
 			while (IsRunning)
 			{
@@ -274,7 +275,7 @@ namespace CalveRio.Helpers
 						Plc = plc;
 						PlcConnectionError = null;
 
-						PlcThread = new Thread(PlcLoop);
+						PlcThread = new Thread(p => PlcLoop(p).Wait());
 						PlcThread.Start();
 					}
 					catch (Exception exc)
@@ -611,8 +612,11 @@ namespace CalveRio.Helpers
 		{
 			IsRunning = false;
 
-			ReconnectThread?.Join();
-			PlcThread?.Join();
+			// Wait for the loops, serving their calls to the main dispatcher meanwhile:
+			while (ReconnectThread?.Join(10) == false || PlcThread?.Join(10) == false)
+			{
+				App.MainDispatcher?.Invoke(() => { }, DispatcherPriority.Background);
+			}
 
 			Plc?.Dispose();
 			Keyboard?.Dispose();
@@ -620,7 +624,7 @@ namespace CalveRio.Helpers
 			GC.SuppressFinalize(this);
 		}
 
-		protected async void PlcLoop(object parameters)
+		protected async Task PlcLoop(object parameters)
 		{
 			App.MainDispatcher?.Invoke(InitializePaths);
 

@@ -16,9 +16,9 @@ public abstract class PlcTest : IDisposable
     private static string Port(string name) => Environment.GetEnvironmentVariable(name)
         ?? throw new InvalidOperationException($"${name} is not set: run the tests through stubs/nullmodem/run");
 
-    protected async Task<SelrafenPlc> Connect(int sensorDelayOpenMs = 0)
+    protected async Task<SelrafenPlc> Connect(int sensorDelayOpenMs = 0, int sensorDelayMwMs = 0)
     {
-        Plc = new SelrafenPlc(Port("PLC_PORT"), sensorDelayOpenMs, 0, 0);
+        Plc = new SelrafenPlc(Port("PLC_PORT"), sensorDelayOpenMs, 0, sensorDelayMwMs);
         await Plc.Initialize();
         return Plc;
     }

@@ -25,6 +25,18 @@ public class SelrafenPlcTests : PlcTest
     }
 
     [Fact]
+    public async Task State_InvalidLevelReading_ShowsInvalidLevel()
+    {
+        var plc = await Connect(sensorDelayMwMs: 125);     // 2 readings
+        var half = plc.LastSensors[0] with { FillLevelMW1 = FillState.Half, FillLevelMW2 = FillState.Invalid };
+
+        var state = new SelrafenState([half with { FillLevelMW1 = FillState.Invalid }, half], plc);
+
+        Assert.Equal(FillState.Invalid, state.MW1_FillLevel);     // one of two readings invalid
+        Assert.Equal(FillState.Invalid, state.MW2_FillLevel);     // all readings invalid
+    }
+
+    [Fact]
     public async Task StartRebler_WritesReblerAndAugers_AndHoldsAuger1()
     {
         var plc = await Connect();

@@ -163,14 +163,14 @@ public readonly record struct SelrafenState {
 		OpenValves = sensors.Take(Plc.ConsiderLastSensorsOpen).Aggregate(-1L, (m, s) => m & ~s.PressureSensors);
 		ClosedValves = sensors.Take(Plc.ConsiderLastSensorsClose).Aggregate(-1L, (m, s) => m & s.PressureSensors);
 
-		MW1_FillLevel = (FillState) (sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW1).Distinct().Where(s => s is not FillState.Invalid).ToArray() switch {
+		MW1_FillLevel = (FillState) (sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW1).Distinct().ToArray() switch {
 			var a when a.Contains(FillState.Invalid) => -1,
 			var a when a is [FillState.Empty] => (int) a[0],
 			var a when a is [_] => (int) a[0] + 1,
 			var a when a.Length >= 2 => (int) a[0] > (int) a[1] ? (int) a[0] : (int) a[1],
 			_ => 0
 		});
-		MW2_FillLevel = (FillState) (sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW2).Distinct().Where(s => s is not FillState.Invalid).ToArray() switch {
+		MW2_FillLevel = (FillState) (sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW2).Distinct().ToArray() switch {
 			var a when a.Contains(FillState.Invalid) => -1,
 			var a when a is [FillState.Empty] => (int) a[0],
 			var a when a is [_] => (int) a[0] + 1,
