@@ -553,7 +553,7 @@ public class SelrafenGraph : Graph
     }
 
 
-    public static void ColorPipesAdjacientToPath(Path path, Brush color1, MotorState flowArrows = MotorState.Halt, Brush? color2 = null)
+    public static void ColorPipesAdjacentToPath(Path path, Brush color1, MotorState flowArrows = MotorState.Halt, Brush? color2 = null)
     {
         Brush current = color1;
         double flowOffset = 0;

@@ -335,7 +335,7 @@ namespace CalveRio.Helpers
 						};
 						Keyboard.KeyDown += Keyboard_KeyDown;
 						Keyboard.KeysChanged += Keyboard_KeysChanged;
-						Keyboard.SetFashFrequency(250);
+						Keyboard.SetFlashFrequency(250);
 					}
 					catch
 					{

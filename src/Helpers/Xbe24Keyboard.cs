@@ -7,7 +7,7 @@ namespace CalveRio.Helpers;
 public class Xbe24Keyboard : IDisposable, PIEDataHandler, PIEErrorHandler
 {
 	public static readonly Color Off = Color.FromArgb(0, 0, 0);
-	public static readonly Color DefaltBacklight = Color.FromArgb(3, 3, 3);
+	public static readonly Color DefaultBacklight = Color.FromArgb(3, 3, 3);
 	public static readonly Color Neutral = Color.FromArgb(4, 4, 4);
 	public static readonly Color Red = Color.FromArgb(255, 0, 0);
 	public static readonly Color Green = Color.FromArgb(0, 255, 0);
@@ -67,13 +67,13 @@ public class Xbe24Keyboard : IDisposable, PIEDataHandler, PIEErrorHandler
 		if (ret != 0)
 			throw new IOException($"Unable to SetErrorCallback for XBE keyboard: {ret}");
 
-		SetBacklight(DefaltBacklight);
+		SetBacklight(DefaultBacklight);
 	}
 
 	public void Dispose()
 	{
 		GC.SuppressFinalize(this);
-		SetBacklight(DefaltBacklight);
+		SetBacklight(DefaultBacklight);
 		XbeDevice?.CloseInterface();
 	}
 
@@ -156,5 +156,5 @@ public class Xbe24Keyboard : IDisposable, PIEDataHandler, PIEErrorHandler
 		}
 	}
 
-	public void SetFashFrequency(int ms) => SendCommand(0xb4, [(byte)(ms / 16)]);
+	public void SetFlashFrequency(int ms) => SendCommand(0xb4, [(byte)(ms / 16)]);
 }

@@ -677,7 +677,7 @@ namespace CalveRio.Windows
                 // Color selected paths and adjacent pipes
                 foreach (var path in Graph.SelectedPaths)
                 {
-                    SelrafenGraph.ColorPipesAdjacientToPath(path, SelrafenBrushes.Green,
+                    SelrafenGraph.ColorPipesAdjacentToPath(path, SelrafenBrushes.Green,
                         path.Pumps.Select(p => p.State).FirstOrDefault(n => n != MotorState.Halt),
                         SelrafenBrushes.DimOrange);
                 }
@@ -701,7 +701,7 @@ namespace CalveRio.Windows
                         else
                         {
                             hoverPathToDeactivate = path;
-                            SelrafenGraph.ColorPipesAdjacientToPath(path, SelrafenBrushes.Red);
+                            SelrafenGraph.ColorPipesAdjacentToPath(path, SelrafenBrushes.Red);
                         }
                     }
                 }
@@ -724,7 +724,7 @@ namespace CalveRio.Windows
                         else
                         {
                             hoverPathToDeactivate = path;
-                            SelrafenGraph.ColorPipesAdjacientToPath(path, SelrafenBrushes.Red);
+                            SelrafenGraph.ColorPipesAdjacentToPath(path, SelrafenBrushes.Red);
                         }
                     }
                 }
@@ -738,7 +738,7 @@ namespace CalveRio.Windows
                 }
 
                 if (HoveringPath is {} hoveringPath)
-                    SelrafenGraph.ColorPipesAdjacientToPath(hoveringPath, SelrafenBrushes.Green, MotorState.Halt,
+                    SelrafenGraph.ColorPipesAdjacentToPath(hoveringPath, SelrafenBrushes.Green, MotorState.Halt,
                         SelrafenBrushes.DimOrange);
 
                 // Set pathstring to MP1/MP2 target tank

@@ -149,7 +149,7 @@ public class Pump : INode
         return Math.Sqrt(Math.Pow(this.CenterX - x, 2) + Math.Pow(this.CenterY - y, 2)) <= DIAMETER / 2;
     }
 
-    public void Update(bool isHovering, bool isPresed)
+    public void Update(bool isHovering, bool isPressed)
     {
         // if pump is manual, use manual pump logic
         if (App.Plant?.ManualControlMode is true && this._circle is Ellipse circleManual)

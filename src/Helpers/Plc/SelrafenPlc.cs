@@ -20,14 +20,14 @@ public class SelrafenPlc : IDisposable
 
     public bool OverridePathClearances
     {
-        get => _overridePathClearnaces;
+        get => _overridePathClearances;
         set
         {
-            _overridePathClearnaces = value;
+            _overridePathClearances = value;
             UpdateInterlocks();
         }
     }
-    private bool _overridePathClearnaces = false;
+    private bool _overridePathClearances = false;
 
     public bool OverrideDryRunClearances
     {

@@ -178,13 +178,13 @@ public readonly record struct SelrafenState {
 			_ => 0
 		});
 
-		MP1_WantsPathClearance = WantsPathClearnace(this, Paths.mp1);
-		MP2_WantsPathClearance = WantsPathClearnace(this, Paths.mp2);
-		P12_WantsPathClearance = WantsPathClearnace(this, Paths.p12);
-		P3_WantsPathClearance = WantsPathClearnace(this, Paths.p3);
-		P4_WantsPathClearance = WantsPathClearnace(this, Paths.p4);
-		P5_WantsPathClearance = WantsPathClearnace(this, Paths.p5);
-		P6_WantsPathClearance = WantsPathClearnace(this, Paths.p6);
+		MP1_WantsPathClearance = WantsPathClearance(this, Paths.mp1);
+		MP2_WantsPathClearance = WantsPathClearance(this, Paths.mp2);
+		P12_WantsPathClearance = WantsPathClearance(this, Paths.p12);
+		P3_WantsPathClearance = WantsPathClearance(this, Paths.p3);
+		P4_WantsPathClearance = WantsPathClearance(this, Paths.p4);
+		P5_WantsPathClearance = WantsPathClearance(this, Paths.p5);
+		P6_WantsPathClearance = WantsPathClearance(this, Paths.p6);
 
 		MP1_PathClearance = HasPathClearance(this, Paths.mp1);
 		MP2_PathClearance = HasPathClearance(this, Paths.mp2);
@@ -453,7 +453,7 @@ public readonly record struct SelrafenState {
 		(HasSinglePathClearance(state, masks.Item3[6]) && state.T7_FillLevel != FillState.Full) ||
 		(HasSinglePathClearance(state, masks.Item3[7]) && state.T8_FillLevel != FillState.Full) ||
 		(HasSinglePathClearance(state, masks.Item3[8]) && state.T9_FillLevel != FillState.Full);
-	static bool WantsPathClearnace(
+	static bool WantsPathClearance(
 		SelrafenState state,
 		(
 			ValveStateMask[] mp1_a,
@@ -481,7 +481,7 @@ public readonly record struct SelrafenState {
 		) masks
 	) => (HasSinglePathClearance(state, masks.p12_a) && state.Press1_HasClearance) ||
 		 (HasSinglePathClearance(state, masks.p12_b) && state.Press2_HasClearance);
-	static bool WantsPathClearnace(
+	static bool WantsPathClearance(
 		SelrafenState state,
 		(
 			ValveStateMask[] p12_a,
