@@ -12,145 +12,145 @@ namespace CalveRio
         public ManualControlWindow()
         {
             InitializeComponent();
-            for (int Valve = 1; Valve <= 58; ++Valve)
+            for (int valve = 1; valve <= 58; ++valve)
             {
-                Button ValveButton = new Button();
-                ValveButton.Content = $"V{Valve}";
-                ValveButton.Margin = new Thickness(10 + (Valve - 1) / 10 * 50, 10 + (Valve - 1) % 10 * 40, 10, 10);
-                ValveButton.BorderThickness = new Thickness(2);
-                ValveButton.FontWeight = FontWeights.Bold;
-                ValveButton.VerticalAlignment = VerticalAlignment.Top;
-                ValveButton.HorizontalAlignment = HorizontalAlignment.Left;
-                ValveButton.Height = 30;
-                ValveButton.Width = 40;
-                ValveButton.FontSize = 14;
+                Button valveButton = new Button();
+                valveButton.Content = $"V{valve}";
+                valveButton.Margin = new Thickness(10 + (valve - 1) / 10 * 50, 10 + (valve - 1) % 10 * 40, 10, 10);
+                valveButton.BorderThickness = new Thickness(2);
+                valveButton.FontWeight = FontWeights.Bold;
+                valveButton.VerticalAlignment = VerticalAlignment.Top;
+                valveButton.HorizontalAlignment = HorizontalAlignment.Left;
+                valveButton.Height = 30;
+                valveButton.Width = 40;
+                valveButton.FontSize = 14;
                 Style style = new Style(typeof(Border));
                 style.Setters.Add(new Setter(Border.CornerRadiusProperty, new CornerRadius(5)));
-                ValveButton.Resources.Add(typeof(Border), style);
-                ValveButton.Click += (sender, evt) =>
+                valveButton.Resources.Add(typeof(Border), style);
+                valveButton.Click += (sender, evt) =>
                 {
                     if (App.Plant == null)
                         return;
-                    if (!(sender is Button Button))
+                    if (sender is not Button button)
                         return;
-                    int ValveSender = int.Parse($"{Button.Content}".Substring(1));
-                    if (ValveSender == 58)
+                    int valveSender = int.Parse($"{button.Content}".Substring(1));
+                    if (valveSender == 58)
                     {
                         if (App.Plant.State.MW1_WantSelected)
                             App.Plant.SelectMW2();
                         else
                             App.Plant.SelectMW1();
                     }
-                    else if (ValveSender <= 57)
+                    else if (valveSender <= 57)
                     {
-                        if (App.Plant.State.Valve_WantOpen(ValveSender))
-                            App.Plant.CloseV(ValveSender);
+                        if (App.Plant.State.Valve_WantOpen(valveSender))
+                            App.Plant.CloseV(valveSender);
                         else
-                            App.Plant.OpenV(ValveSender);
+                            App.Plant.OpenV(valveSender);
                     }
                 };
-                ValvePanel.Children.Add(ValveButton);
+                ValvePanel.Children.Add(valveButton);
             }
             if (App.Plant == null)
                 return;
-            App.Plant.Update += new EventHandler<PlantEventArgs>(OnUpdate);
+            App.Plant.Update += OnUpdate;
         }
 
         private void OnClosed(object? sender, EventArgs evt)
         {
-            foreach (object Window in Application.Current.Windows)
+            foreach (object window in Application.Current.Windows)
             {
-                if (Window is PlantSchemeWindow PlantSchemeWindow)
-                    PlantSchemeWindow.Menu_Settings_ManualControl.IsChecked = false;
+                if (window is PlantSchemeWindow plantSchemeWindow)
+                    plantSchemeWindow.Menu_Settings_ManualControl.IsChecked = false;
             }
         }
 
         public void OnUpdate(object? sender, PlantEventArgs evt)
         {
-            if (!(sender is SelrafenPlant Plant))
+            if (sender is not SelrafenPlant plant)
                 return;
-            for (int Valve = 1; Valve <= 58; ++Valve)
+            for (int valve = 1; valve <= 58; ++valve)
             {
-                bool ValveWantClosed = Plant.State.Valve_WantClosed(Valve);
-                bool ValveIsClosed = Plant.State.Valve_IsClosed(Valve);
-                if (this.ValvePanel.Children[Valve - 1] is Button child)
+                bool valveWantClosed = plant.State.Valve_WantClosed(valve);
+                bool valveIsClosed = plant.State.Valve_IsClosed(valve);
+                if (this.ValvePanel.Children[valve - 1] is Button child)
                 {
-                    child.BorderBrush = ValveWantClosed ? Brushes.DarkRed : Brushes.DarkGreen;
-                    child.Foreground = ValveWantClosed ? Brushes.DarkRed : Brushes.DarkGreen;
-                    child.Background = ValveIsClosed ? Brushes.MistyRose : Brushes.MintCream;
+                    child.BorderBrush = valveWantClosed ? Brushes.DarkRed : Brushes.DarkGreen;
+                    child.Foreground = valveWantClosed ? Brushes.DarkRed : Brushes.DarkGreen;
+                    child.Background = valveIsClosed ? Brushes.MistyRose : Brushes.MintCream;
                 }
             }
-            this.ReblerButton.BorderBrush = Plant.State.Rebler_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.ReblerButton.Foreground = Plant.State.Rebler_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.ReblerButton.Background = Plant.State.Rebler_IsActive ? Brushes.MintCream : Brushes.MistyRose;
-            this.TroughAugerButton.BorderBrush = Plant.State.TroughAuger_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.TroughAugerButton.Foreground = Plant.State.TroughAuger_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.TroughAugerButton.Background = Plant.State.TroughAuger_IsActive ? Brushes.MintCream : Brushes.MistyRose;
-            this.StirrerMW1Button.BorderBrush = Plant.State.MW1_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.StirrerMW1Button.Foreground = Plant.State.MW1_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.StirrerMW1Button.Background = Plant.State.MW1_Stirrer_IsActive ? Brushes.MintCream : Brushes.MistyRose;
-            this.StirrerMW2Button.BorderBrush = Plant.State.MW2_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.StirrerMW2Button.Foreground = Plant.State.MW2_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.StirrerMW2Button.Background = Plant.State.MW2_Stirrer_IsActive ? Brushes.MintCream : Brushes.MistyRose;
-            this.Auger1Button.BorderBrush = Plant.State.Auger1_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.Auger1Button.Foreground = Plant.State.Auger1_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.Auger1Button.Background = Plant.State.Auger1_IsActive ? Brushes.MintCream : Brushes.MistyRose;
-            this.Auger2Button.BorderBrush = Plant.State.Auger2_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.Auger2Button.Foreground = Plant.State.Auger2_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.Auger2Button.Background = Plant.State.Auger2_IsActive ? Brushes.MintCream : Brushes.MistyRose;
-            this.Auger3Button.BorderBrush = Plant.State.Auger3_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.Auger3Button.Foreground = Plant.State.Auger3_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.Auger3Button.Background = Plant.State.Auger3_IsActive ? Brushes.MintCream : Brushes.MistyRose;
-            this.MP1BackwardButton.BorderBrush = Plant.State.MP1_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP1BackwardButton.Foreground = Plant.State.MP1_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP1BackwardButton.Background = Plant.State.MP1_State == MotorState.Backward ? Brushes.MintCream : Brushes.WhiteSmoke;
-            this.MP1HaltButton.BorderBrush = Plant.State.MP1_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
-            this.MP1HaltButton.Foreground = Plant.State.MP1_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
-            this.MP1HaltButton.Background = Plant.State.MP1_State == MotorState.Halt ? Brushes.MistyRose : Brushes.WhiteSmoke;
-            this.MP1ForwardButton.BorderBrush = Plant.State.MP1_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP1ForwardButton.Foreground = Plant.State.MP1_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP1ForwardButton.Background = Plant.State.MP1_State == MotorState.Forward ? Brushes.MintCream : Brushes.WhiteSmoke;
-            this.MP2BackwardButton.BorderBrush = Plant.State.MP2_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP2BackwardButton.Foreground = Plant.State.MP2_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP2BackwardButton.Background = Plant.State.MP2_State == MotorState.Backward ? Brushes.MintCream : Brushes.WhiteSmoke;
-            this.MP2HaltButton.BorderBrush = Plant.State.MP2_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
-            this.MP2HaltButton.Foreground = Plant.State.MP2_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
-            this.MP2HaltButton.Background = Plant.State.MP2_State == MotorState.Halt ? Brushes.MistyRose : Brushes.WhiteSmoke;
-            this.MP2ForwardButton.BorderBrush = Plant.State.MP2_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP2ForwardButton.Foreground = Plant.State.MP2_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
-            this.MP2ForwardButton.Background = Plant.State.MP2_State == MotorState.Forward ? Brushes.MintCream : Brushes.WhiteSmoke;
-            this.P12Button.BorderBrush = Plant.State.P12_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P12Button.Foreground = Plant.State.P12_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P12Button.Background = Plant.State.P12_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
-            this.P3Button.BorderBrush = Plant.State.P3_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P3Button.Foreground = Plant.State.P3_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P3Button.Background = Plant.State.P3_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
-            this.P4Button.BorderBrush = Plant.State.P4_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P4Button.Foreground = Plant.State.P4_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P4Button.Background = Plant.State.P4_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
-            this.P5Button.BorderBrush = Plant.State.P5_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P5Button.Foreground = Plant.State.P5_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P5Button.Background = Plant.State.P5_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
-            this.P6Button.BorderBrush = Plant.State.P6_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P6Button.Foreground = Plant.State.P6_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
-            this.P6Button.Background = Plant.State.P6_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
+            this.ReblerButton.BorderBrush = plant.State.Rebler_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.ReblerButton.Foreground = plant.State.Rebler_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.ReblerButton.Background = plant.State.Rebler_IsActive ? Brushes.MintCream : Brushes.MistyRose;
+            this.TroughAugerButton.BorderBrush = plant.State.TroughAuger_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.TroughAugerButton.Foreground = plant.State.TroughAuger_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.TroughAugerButton.Background = plant.State.TroughAuger_IsActive ? Brushes.MintCream : Brushes.MistyRose;
+            this.StirrerMW1Button.BorderBrush = plant.State.MW1_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.StirrerMW1Button.Foreground = plant.State.MW1_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.StirrerMW1Button.Background = plant.State.MW1_Stirrer_IsActive ? Brushes.MintCream : Brushes.MistyRose;
+            this.StirrerMW2Button.BorderBrush = plant.State.MW2_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.StirrerMW2Button.Foreground = plant.State.MW2_Stirrer_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.StirrerMW2Button.Background = plant.State.MW2_Stirrer_IsActive ? Brushes.MintCream : Brushes.MistyRose;
+            this.Auger1Button.BorderBrush = plant.State.Auger1_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.Auger1Button.Foreground = plant.State.Auger1_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.Auger1Button.Background = plant.State.Auger1_IsActive ? Brushes.MintCream : Brushes.MistyRose;
+            this.Auger2Button.BorderBrush = plant.State.Auger2_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.Auger2Button.Foreground = plant.State.Auger2_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.Auger2Button.Background = plant.State.Auger2_IsActive ? Brushes.MintCream : Brushes.MistyRose;
+            this.Auger3Button.BorderBrush = plant.State.Auger3_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.Auger3Button.Foreground = plant.State.Auger3_IsActive ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.Auger3Button.Background = plant.State.Auger3_IsActive ? Brushes.MintCream : Brushes.MistyRose;
+            this.MP1BackwardButton.BorderBrush = plant.State.MP1_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP1BackwardButton.Foreground = plant.State.MP1_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP1BackwardButton.Background = plant.State.MP1_State == MotorState.Backward ? Brushes.MintCream : Brushes.WhiteSmoke;
+            this.MP1HaltButton.BorderBrush = plant.State.MP1_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
+            this.MP1HaltButton.Foreground = plant.State.MP1_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
+            this.MP1HaltButton.Background = plant.State.MP1_State == MotorState.Halt ? Brushes.MistyRose : Brushes.WhiteSmoke;
+            this.MP1ForwardButton.BorderBrush = plant.State.MP1_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP1ForwardButton.Foreground = plant.State.MP1_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP1ForwardButton.Background = plant.State.MP1_State == MotorState.Forward ? Brushes.MintCream : Brushes.WhiteSmoke;
+            this.MP2BackwardButton.BorderBrush = plant.State.MP2_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP2BackwardButton.Foreground = plant.State.MP2_State == MotorState.Backward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP2BackwardButton.Background = plant.State.MP2_State == MotorState.Backward ? Brushes.MintCream : Brushes.WhiteSmoke;
+            this.MP2HaltButton.BorderBrush = plant.State.MP2_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
+            this.MP2HaltButton.Foreground = plant.State.MP2_State == MotorState.Halt ? Brushes.DarkRed : Brushes.SlateGray;
+            this.MP2HaltButton.Background = plant.State.MP2_State == MotorState.Halt ? Brushes.MistyRose : Brushes.WhiteSmoke;
+            this.MP2ForwardButton.BorderBrush = plant.State.MP2_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP2ForwardButton.Foreground = plant.State.MP2_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.SlateGray;
+            this.MP2ForwardButton.Background = plant.State.MP2_State == MotorState.Forward ? Brushes.MintCream : Brushes.WhiteSmoke;
+            this.P12Button.BorderBrush = plant.State.P12_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P12Button.Foreground = plant.State.P12_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P12Button.Background = plant.State.P12_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
+            this.P3Button.BorderBrush = plant.State.P3_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P3Button.Foreground = plant.State.P3_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P3Button.Background = plant.State.P3_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
+            this.P4Button.BorderBrush = plant.State.P4_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P4Button.Foreground = plant.State.P4_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P4Button.Background = plant.State.P4_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
+            this.P5Button.BorderBrush = plant.State.P5_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P5Button.Foreground = plant.State.P5_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P5Button.Background = plant.State.P5_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
+            this.P6Button.BorderBrush = plant.State.P6_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P6Button.Foreground = plant.State.P6_State == MotorState.Forward ? Brushes.DarkGreen : Brushes.DarkRed;
+            this.P6Button.Background = plant.State.P6_State == MotorState.Forward ? Brushes.MintCream : Brushes.MistyRose;
             this.Status.Text = 
-                $"Presse Querschnecke: {Plant.State.PressCrossAuger_State}\r\n" +
+                $"Presse Querschnecke: {plant.State.PressCrossAuger_State}\r\n" +
                 $"Freigaben:\r\n" +
-                $"  Presse 1: {Plant.State.Press1_HasClearance}\r\n" +
-                $"  Presse 2: {Plant.State.Press2_HasClearance}\r\n" +
+                $"  Presse 1: {plant.State.Press1_HasClearance}\r\n" +
+                $"  Presse 2: {plant.State.Press2_HasClearance}\r\n" +
                 $"Füllstände:\r\n" +
-                $"  Maischewanne 1: {Plant.State.MW1_FillLevel} (ausgewählt-soll: {Plant.State.MW1_WantSelected}, ausgewählt-ist: {Plant.State.MW1_IsSelected})\r\n" +
-                $"  Maischewanne 2: {Plant.State.MW2_FillLevel} (ausgewählt-soll: {Plant.State.MW2_WantSelected}, ausgewählt-ist: {Plant.State.MW2_IsSelected})\r\n" +
-                $"  Tank 1: {Plant.State.T1_FillLevel}\r\n" +
-                $"  Tank 2: {Plant.State.T2_FillLevel}\r\n" +
-                $"  Tank 3: {Plant.State.T3_FillLevel}\r\n" +
-                $"  Tank 4: {Plant.State.T4_FillLevel}\r\n" +
-                $"  Tank 5: {Plant.State.T5_FillLevel}\r\n" +
-                $"  Tank 6: {Plant.State.T6_FillLevel}\r\n" +
-                $"  Tank 7: {Plant.State.T7_FillLevel}\r\n" +
-                $"  Tank 8: {Plant.State.T8_FillLevel}\r\n" +
-                $"  Tank 9: {Plant.State.T9_FillLevel}";
+                $"  Maischewanne 1: {plant.State.MW1_FillLevel} (ausgewählt-soll: {plant.State.MW1_WantSelected}, ausgewählt-ist: {plant.State.MW1_IsSelected})\r\n" +
+                $"  Maischewanne 2: {plant.State.MW2_FillLevel} (ausgewählt-soll: {plant.State.MW2_WantSelected}, ausgewählt-ist: {plant.State.MW2_IsSelected})\r\n" +
+                $"  Tank 1: {plant.State.T1_FillLevel}\r\n" +
+                $"  Tank 2: {plant.State.T2_FillLevel}\r\n" +
+                $"  Tank 3: {plant.State.T3_FillLevel}\r\n" +
+                $"  Tank 4: {plant.State.T4_FillLevel}\r\n" +
+                $"  Tank 5: {plant.State.T5_FillLevel}\r\n" +
+                $"  Tank 6: {plant.State.T6_FillLevel}\r\n" +
+                $"  Tank 7: {plant.State.T7_FillLevel}\r\n" +
+                $"  Tank 8: {plant.State.T8_FillLevel}\r\n" +
+                $"  Tank 9: {plant.State.T9_FillLevel}";
 
         }
 

@@ -385,12 +385,12 @@ public class SelrafenGraph : Graph
         CreatePipe(p_press_in4_r, p_junction_pres22_i);
         CreatePipe(p_junction_pres11_i, p_junction_pres12_i);
         CreatePipe(p_junction_pres21_i, p_junction_pres22_i);
-        ExternalValve p_auger1_in = new ExternalValve("ZV1", p_joint_press1_x, p_pres_y-8, 0, () => App.Plant?.State.Press1_HasClearance ?? false);
-        ExternalValve p_auger1_out = new ExternalValve("ZV2", p_joint_press2_x, p_pres_y-8, 2, () => App.Plant?.State.Press2_HasClearance ?? false);
-        CreatePipe(p_junction_pres12_i, p_auger1_in, true);
-        CreatePipe(p_junction_pres22_i, p_auger1_out, true);
-        CreateInlet(p_auger1_in, Press1, true);
-        CreateInlet(p_auger1_out, Press2, true);
+        ExternalValve p_press1_zv1 = new ExternalValve("ZV1", p_joint_press1_x, p_pres_y-8, 0, () => App.Plant?.State.Press1_HasClearance ?? false);
+        ExternalValve p_press2_zv2 = new ExternalValve("ZV2", p_joint_press2_x, p_pres_y-8, 2, () => App.Plant?.State.Press2_HasClearance ?? false);
+        CreatePipe(p_junction_pres12_i, p_press1_zv1, true);
+        CreatePipe(p_junction_pres22_i, p_press2_zv2, true);
+        CreateInlet(p_press1_zv1, Press1, true);
+        CreateInlet(p_press2_zv2, Press2, true);
 
         PathShortcuts = [];
         foreach(SelrafenPlant.ShortcutKey key in Enum.GetValues<SelrafenPlant.ShortcutKey>())
@@ -399,36 +399,36 @@ public class SelrafenGraph : Graph
             if (name?.StartsWith("PATH_") != true)
                 continue;
             ISource src;
-            Pump source;
+            Pump pump;
             INode? middle = null;
             if (name.StartsWith("PATH_MW1_"))
             {
                 src = MW1;
-                source = MP1;
+                pump = MP1;
             } else if (name.StartsWith("PATH_MW2_"))
             {
                 src = MW2;
-                source = MP2;
+                pump = MP2;
             } else if (name.StartsWith("PATH_T12_"))
             {
                 src = Tank1;
-                source = P12;
+                pump = P12;
             } else if (name.StartsWith("PATH_T3_"))
             {
                 src = Tank3;
-                source = P3;
+                pump = P3;
             } else if (name.StartsWith("PATH_T4_"))
             {
                 src = Tank4;
-                source = P4;
+                pump = P4;
             } else if (name.StartsWith("PATH_T5_"))
             {
                 src = Tank5;
-                source = P5;
+                pump = P5;
             } else if (name.StartsWith("PATH_P6_"))
             {
                 src = Tank6;
-                source = P6;
+                pump = P6;
             }
             else continue;
             if (name.Contains("_LTG1_"))
@@ -463,7 +463,7 @@ public class SelrafenGraph : Graph
             else if (name.EndsWith("_T9"))
                 dst = Tank9;
             else continue;
-            PathShortcuts[key] = (src, source, middle, dst);
+            PathShortcuts[key] = (src, pump, middle, dst);
         }
     }
 

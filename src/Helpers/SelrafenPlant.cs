@@ -782,7 +782,7 @@ namespace CalveRio.Helpers
 			{
 				if (Graph.PathShortcuts.TryGetValue(k, out var path))
 				{
-					FastSelect(path.Item1, path.Item3, path.Item4);
+					FastSelect(path.Src, path.Wp, path.Dst);
 				}
 				else
 				{

@@ -45,7 +45,7 @@ namespace CalveRio.Windows
         private ISet<INode>? _lastSelected;
         private ISet<INode>? _hover;
 
-        protected Dictionary<Button, (ISource?, Pump, ISink?)> FastSelectPaths = null!;
+        protected Dictionary<Button, (ISource? Source, Pump Pump, ISink? Sink)> FastSelectPaths = null!;
 
         public PlantSchemeWindow()
         {
@@ -280,7 +280,7 @@ namespace CalveRio.Windows
         private void FastSelectButton_Click(object sender, RoutedEventArgs evt)
         {
             if (sender is not Button button || !FastSelectPaths.TryGetValue(button, out var tuple)) return;
-            App.Plant?.FastSelect(tuple.Item1, null, tuple.Item3);
+            App.Plant?.FastSelect(tuple.Source, null, tuple.Sink);
             OnUpdate(null, null);
             _lastSource = null;
         }
@@ -599,11 +599,11 @@ namespace CalveRio.Windows
         {
             var path = FastSelectPaths[b];
             SetFastSelectButton(b,
-                paths.Any(p => p.Matches(path.Item1, path.Item3))
-                    ? hoverPathDeactivate?.Matches(path.Item1, path.Item3) == true
+                paths.Any(p => p.Matches(path.Source, path.Sink))
+                    ? hoverPathDeactivate?.Matches(path.Source, path.Sink) == true
                         ? 2
                         : 1
-                    : 0, path.Item2.IsActive || (Graph.GetFreePath([path.Item1, path.Item3], true) == null)
+                    : 0, path.Pump.IsActive || (Graph.GetFreePath([path.Source, path.Sink], true) == null)
             );
         }
 
@@ -711,7 +711,7 @@ namespace CalveRio.Windows
                 {
                     var pathHovering = Graph.SelectedPaths.Select(p => (Path?) p)
                         .FirstOrDefault(
-                            p => p?.Start == hoverButtons.First().Value.Item1);
+                            p => p?.Start == hoverButtons.First().Value.Source);
                     if (pathHovering is {} path)
                     {
                         if (path.HasActivePump)
@@ -748,7 +748,7 @@ namespace CalveRio.Windows
                     MP1_Target.Text = "⮞ "
                                       + string.Join(" ⮞ ",
                                           path1.Hops.Select(h =>
-                                              h.Item2 is not (Valve or Pump) ? h.Item2.Label : null).Where(l =>
+                                              h.Node is not (Valve or Pump) ? h.Node.Label : null).Where(l =>
                                               !string.IsNullOrWhiteSpace(l)));
                 }
                 else
@@ -762,7 +762,7 @@ namespace CalveRio.Windows
                     MP2_Target.Text = "⮞ "
                                       + string.Join(" ⮞ ",
                                           path2.Hops.Select(h =>
-                                              h.Item2 is not (Valve or Pump) ? h.Item2.Label : null).Where(l =>
+                                              h.Node is not (Valve or Pump) ? h.Node.Label : null).Where(l =>
                                               !string.IsNullOrWhiteSpace(l)));
                 }
                 else

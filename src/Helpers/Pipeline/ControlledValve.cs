@@ -50,13 +50,13 @@ public class ControlledValve(
 
         if (!IsClosed)
         {
-            if (_topLine is not null) _topLine.Points[1] = _middlePoints.Item2.Item1;
-            if (_bottomLine is not null) _bottomLine.Points[1] = _middlePoints.Item2.Item2;
+            if (_topLine is not null) _topLine.Points[1] = _middlePoints.Open.Top;
+            if (_bottomLine is not null) _bottomLine.Points[1] = _middlePoints.Open.Bottom;
         }
         else
         {
-            if (_topLine is not null) _topLine.Points[1] = _middlePoints.Item1.Item1;
-            if (_bottomLine is not null) _bottomLine.Points[1] = _middlePoints.Item1.Item2;
+            if (_topLine is not null) _topLine.Points[1] = _middlePoints.Closed.Top;
+            if (_bottomLine is not null) _bottomLine.Points[1] = _middlePoints.Closed.Bottom;
         }
     }
 }

@@ -38,16 +38,16 @@ public class ExternalValve(string label, double x, double y, int orientation,
         if (!IsClosed)
         {
             if (_topLine != null)
-                _topLine.Points[1] = _middlePoints.Item2.Item1;
+                _topLine.Points[1] = _middlePoints.Open.Top;
             if (_bottomLine != null)
-                _bottomLine.Points[1] = _middlePoints.Item2.Item2;
+                _bottomLine.Points[1] = _middlePoints.Open.Bottom;
         }
         else
         {
             if (_topLine != null)
-                _topLine.Points[1] = _middlePoints.Item1.Item1;
+                _topLine.Points[1] = _middlePoints.Closed.Top;
             if (_bottomLine != null)
-                _bottomLine.Points[1] = _middlePoints.Item1.Item2;
+                _bottomLine.Points[1] = _middlePoints.Closed.Bottom;
         }
     }
 }

@@ -123,7 +123,7 @@ public class Graph
             {
                 var (prevStart, prevEnd) = (start, end);
                 var visited = new HashSet<INode>(
-                    prevPath.Hops.Select(h => h.Item2)); // Need to check for loops at start
+                    prevPath.Hops.Select(h => h.Node)); // Need to check for loops at start
                 var newPaths = GetPaths(prevStart, prevEnd, visited, valid);
                 foreach (var newPath in newPaths)
                     newCandidates.Add(new Path(

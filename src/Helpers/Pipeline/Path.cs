@@ -3,21 +3,21 @@ namespace CalveRio.Helpers.Pipeline;
 public record struct Path(INode Start, (IEdge Edge, INode Node)[] Hops) {
     public readonly int Bends {
         get => Hops
-            .Sum(h => (h.Item2 is Valve or PipeJoin ? 0 : 1)
-                + ((h.Item1.Start.CenterX == h.Item1.End.CenterX || h.Item1.Start.CenterY == h.Item1.End.CenterY)
+            .Sum(h => (h.Node is Valve or PipeJoin ? 0 : 1)
+                + ((h.Edge.Start.CenterX == h.Edge.End.CenterX || h.Edge.Start.CenterY == h.Edge.End.CenterY)
                     ? 0 : 1));
     }
 
     public readonly double Length {
-        get => Hops.Sum(h => Math.Abs(h.Item1.Start.CenterX - h.Item1.End.CenterX)
-            + Math.Abs(h.Item1.Start.CenterY - h.Item1.End.CenterY));
+        get => Hops.Sum(h => Math.Abs(h.Edge.Start.CenterX - h.Edge.End.CenterX)
+            + Math.Abs(h.Edge.Start.CenterY - h.Edge.End.CenterY));
     }
 
-    public readonly INode End => Hops.Last().Item2;
+    public readonly INode End => Hops.Last().Node;
     public readonly IEnumerable<INode> Nodes {
         get {
             var nodes = new List<INode> { Start };
-            nodes.AddRange(Hops.Select(h => h.Item2));
+            nodes.AddRange(Hops.Select(h => h.Node));
             return nodes.AsReadOnly();
         }
     }
@@ -37,7 +37,7 @@ public record struct Path(INode Start, (IEdge Edge, INode Node)[] Hops) {
         get => Nodes
             .SelectMany(node => SelrafenGraph
                 .TraverseSubgraph(node, (INode n) => n is ControlledValve or ISink or Pump))
-            .Select(e => e.Item4 as ControlledValve).Where(v => v is not null).Cast<ControlledValve>()
+            .Select(e => e.Connection as ControlledValve).Where(v => v is not null).Cast<ControlledValve>()
             .Distinct();
     }
 

@@ -26,7 +26,7 @@ public abstract class Valve : INode
 
     protected Polyline? _bottomLine;
 
-    protected ((Point, Point), (Point, Point)) _middlePoints;
+    protected ((Point Top, Point Bottom) Closed, (Point Top, Point Bottom) Open) _middlePoints;
 
     protected TextBlock? _text;
 

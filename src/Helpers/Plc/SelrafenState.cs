@@ -437,58 +437,58 @@ public readonly record struct SelrafenState {
 	static bool HasPathClearance(
 		SelrafenState state,
 		(
-			ValveStateMask[] mp1_a,
-			ValveStateMask[] mp2_a,
-			ValveStateMask[][]
+			ValveStateMask[] press1,
+			ValveStateMask[] press2,
+			ValveStateMask[][] tanks
 		) masks
 	) =>
-		(HasSinglePathClearance(state, masks.mp1_a) && state.Press1_HasClearance) ||
-		(HasSinglePathClearance(state, masks.mp2_a) && state.Press2_HasClearance) ||
-		(HasSinglePathClearance(state, masks.Item3[0]) && state.T1_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[1]) && state.T2_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[2]) && state.T3_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[3]) && state.T4_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[4]) && state.T5_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[5]) && state.T6_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[6]) && state.T7_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[7]) && state.T8_FillLevel != FillState.Full) ||
-		(HasSinglePathClearance(state, masks.Item3[8]) && state.T9_FillLevel != FillState.Full);
+		(HasSinglePathClearance(state, masks.press1) && state.Press1_HasClearance) ||
+		(HasSinglePathClearance(state, masks.press2) && state.Press2_HasClearance) ||
+		(HasSinglePathClearance(state, masks.tanks[0]) && state.T1_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[1]) && state.T2_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[2]) && state.T3_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[3]) && state.T4_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[4]) && state.T5_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[5]) && state.T6_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[6]) && state.T7_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[7]) && state.T8_FillLevel != FillState.Full) ||
+		(HasSinglePathClearance(state, masks.tanks[8]) && state.T9_FillLevel != FillState.Full);
 	static bool WantsPathClearance(
 		SelrafenState state,
 		(
-			ValveStateMask[] mp1_a,
-			ValveStateMask[] mp2_a,
-			ValveStateMask[][]
+			ValveStateMask[] press1,
+			ValveStateMask[] press2,
+			ValveStateMask[][] tanks
 		) masks
 	) =>
-		(WantsSinglePathClearance(state, masks.mp1_a) && state.Press1_HasClearance) ||
-		(WantsSinglePathClearance(state, masks.mp2_a) && state.Press2_HasClearance) ||
-		(WantsSinglePathClearance(state, masks.Item3[0]) && state.T1_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[1]) && state.T2_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[2]) && state.T3_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[3]) && state.T4_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[4]) && state.T5_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[5]) && state.T6_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[6]) && state.T7_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[7]) && state.T8_FillLevel != FillState.Full) ||
-		(WantsSinglePathClearance(state, masks.Item3[8]) && state.T9_FillLevel != FillState.Full);
+		(WantsSinglePathClearance(state, masks.press1) && state.Press1_HasClearance) ||
+		(WantsSinglePathClearance(state, masks.press2) && state.Press2_HasClearance) ||
+		(WantsSinglePathClearance(state, masks.tanks[0]) && state.T1_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[1]) && state.T2_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[2]) && state.T3_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[3]) && state.T4_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[4]) && state.T5_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[5]) && state.T6_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[6]) && state.T7_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[7]) && state.T8_FillLevel != FillState.Full) ||
+		(WantsSinglePathClearance(state, masks.tanks[8]) && state.T9_FillLevel != FillState.Full);
 
 	static bool HasPathClearance(
 		SelrafenState state,
 		(
-			ValveStateMask[] p12_a,
-			ValveStateMask[] p12_b
+			ValveStateMask[] press1,
+			ValveStateMask[] press2
 		) masks
-	) => (HasSinglePathClearance(state, masks.p12_a) && state.Press1_HasClearance) ||
-		 (HasSinglePathClearance(state, masks.p12_b) && state.Press2_HasClearance);
+	) => (HasSinglePathClearance(state, masks.press1) && state.Press1_HasClearance) ||
+		 (HasSinglePathClearance(state, masks.press2) && state.Press2_HasClearance);
 	static bool WantsPathClearance(
 		SelrafenState state,
 		(
-			ValveStateMask[] p12_a,
-			ValveStateMask[] p12_b
+			ValveStateMask[] press1,
+			ValveStateMask[] press2
 		) masks
-	) => (WantsSinglePathClearance(state, masks.p12_a) && state.Press1_HasClearance) ||
-		 (WantsSinglePathClearance(state, masks.p12_b) && state.Press2_HasClearance);
+	) => (WantsSinglePathClearance(state, masks.press1) && state.Press1_HasClearance) ||
+		 (WantsSinglePathClearance(state, masks.press2) && state.Press2_HasClearance);
 
 	private static readonly (
 		(ValveStateMask[] press1, ValveStateMask[] press2, ValveStateMask[][] tanks) mp1,

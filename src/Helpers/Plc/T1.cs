@@ -85,14 +85,14 @@ public class T1 : IDisposable
         {
             case "ST" when data[3] == '6':
                 await SendCommand("ER");
-                int e1 = Convert.ToInt32((await ReceiveResponse("ER")).data);
-                T1Error e1e = Enum.IsDefined(typeof(T1Error), e1) ? (T1Error)e1 : T1Error.UNKNOWN_ERROR;
-                throw new T1Exception($"PLC Error ({data}): {e1e.GetName()}" + (e1e.GetDescription() is { } e1d ? $" ({e1d})" : ""));
+                int statusErrorCode = Convert.ToInt32((await ReceiveResponse("ER")).data);
+                T1Error statusError = Enum.IsDefined(typeof(T1Error), statusErrorCode) ? (T1Error)statusErrorCode : T1Error.UNKNOWN_ERROR;
+                throw new T1Exception($"PLC Error ({data}): {statusError.GetName()}" + (statusError.GetDescription() is { } statusErrorDescription ? $" ({statusErrorDescription})" : ""));
             case string c2 when c2 == expectedCmd:
                 return (cmd, data);
             case "CE":
-                int e2 = Convert.ToInt32(data);
-                throw e2 switch
+                int linkErrorCode = Convert.ToInt32(data);
+                throw linkErrorCode switch
                 {
                     1 => new T1Exception($"Computer Link Error ({data}): Command error (Received command is illegal)"),
                     2 => new T1Exception($"Computer Link Error ({data}): Format error (Received message format is invalid)"),
@@ -100,9 +100,9 @@ public class T1 : IDisposable
                     _ => new T1Exception($"Computer Link Error ({data}): Unknown error")
                 };
             case "EE":
-                int e4 = Convert.ToInt32(data);
-                T1Error e4e = Enum.IsDefined(typeof(T1Error), e4) ? (T1Error)e4 : T1Error.UNKNOWN_ERROR;
-                throw new T1Exception($"PLC Error ({data}): {e4e.GetName()}" + (e4e.GetDescription() is { } e4d ? $" ({e4d})" : ""));
+                int errorCode = Convert.ToInt32(data);
+                T1Error error = Enum.IsDefined(typeof(T1Error), errorCode) ? (T1Error)errorCode : T1Error.UNKNOWN_ERROR;
+                throw new T1Exception($"PLC Error ({data}): {error.GetName()}" + (error.GetDescription() is { } errorDescription ? $" ({errorDescription})" : ""));
         }
         if (expectedCmd is not null)
             throw new T1Exception($"Unexpected response from PLC (T1): {cmd} {data}");
