@@ -43,7 +43,7 @@ public partial class App : System.Windows.Application
 			return;
 		}
 
-		Version = new(typeof(App).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "0.0.0");
+		Version = new(typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "0.0.0");
 		Plant = new(Config.PlcPort);
 		base.OnStartup(evt);
 

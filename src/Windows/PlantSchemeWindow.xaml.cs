@@ -358,7 +358,7 @@ namespace CalveRio.Windows
                     FastSelectButtonsLeft.ColumnDefinitions[0].Width = new GridLength(160);
                     FastSelectButtonsLeft.ColumnDefinitions[3].Width = new GridLength(160);
                     FastSelectButtonsLeft.RowDefinitions[0].Height = new GridLength(60);
-                    FastSelectButtonsLeft.RowDefinitions[2].Height = new GridLength(_minMove);
+                    FastSelectButtonsLeft.RowDefinitions[2].Height = new GridLength(50);
                     FastSelectButtonsLeft.RowDefinitions[4].Height = new GridLength(80);
                     FastSelectButtonsLeft.RowDefinitions[5].Height = new GridLength(80);
                     if (FastSelectButtonsRight.Parent is Border br)
@@ -370,7 +370,7 @@ namespace CalveRio.Windows
 
                     foreach (var row in FastSelectButtonsRight.RowDefinitions)
                     {
-                        if (row.Height.Value > 5) row.Height = new GridLength(_minMove);
+                        if (row.Height.Value > 5) row.Height = new GridLength(50);
                     }
 
                     foreach (var button in FastSelectPaths.Keys)

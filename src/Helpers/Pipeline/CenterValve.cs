@@ -93,7 +93,7 @@ public class CenterValve : INode
         _circle.Fill = IsOpen switch
         {
             false => SelrafenBrushes.Red,
-            true => IsOpen ? SelrafenBrushes.Green : Highlight ?? Brushes.DarkGray,
+            true => SelrafenBrushes.Green,
         };
     }
 }

@@ -10,12 +10,12 @@ namespace CalveRio.Helpers.Pipeline;
 public class ConveyorBelt(string label, double x, double y, Func<bool> cbActive) : INode
 {
     /// <summary>
-    /// collision width, in meters
+    /// collision width, in mm
     /// </summary>
     public const double WIDTH = 6;
 
     /// <summary>
-    /// collision height, in meters
+    /// collision height, in mm
     /// </summary>
     public const double HEIGHT = 24;
 

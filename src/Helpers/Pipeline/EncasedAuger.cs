@@ -7,12 +7,12 @@ namespace CalveRio.Helpers.Pipeline;
 public class EncasedAuger(string label, double x, double y, Func<bool> cbActive, double angle = 0, bool clickable = true) : INode
 {
     /// <summary>
-    /// collision width, in meters
+    /// collision width, in mm
     /// </summary>
     public const double WIDTH = 16;
 
     /// <summary>
-    /// collision height, in meters
+    /// collision height, in mm
     /// </summary>
     public const double HEIGHT = 4;
 
@@ -69,15 +69,15 @@ public class EncasedAuger(string label, double x, double y, Func<bool> cbActive,
         _canvas?.SetValue(Canvas.TopProperty, (CenterY - HEIGHT / 2) * scale);
         _canvas?.RenderTransform = new RotateTransform(Angle, WIDTH / 2 * scale, HEIGHT / 2 * scale);
         _outer?.Width = WIDTH * scale;
-        _outer?.Height = 4 * scale;
+        _outer?.Height = HEIGHT * scale;
         _inner?.Width = WIDTH * scale;
-        _inner?.Height = 4 * scale - borderThickness * 2;
+        _inner?.Height = HEIGHT * scale - borderThickness * 2;
         _inner?.SetValue(Canvas.TopProperty, borderThickness);
 
         if (_text is not null) _text.FontSize = 12;
         _text?.Width = WIDTH * scale;
         _text?.SetValue(Canvas.LeftProperty, (CenterX - WIDTH / 2) * scale);
-        _text?.SetValue(Canvas.TopProperty, (CenterY + 4 / 2) * scale);
+        _text?.SetValue(Canvas.TopProperty, (CenterY + HEIGHT / 2) * scale);
 
         _auger?.Scale(scale);
     }

@@ -8,12 +8,12 @@ namespace CalveRio.Helpers.Pipeline;
 internal class EntryTrough(string label, double x, double y, Func<bool> cbActive) : INode
 {
     /// <summary>
-    /// collision width, in meters
+    /// collision width, in mm
     /// </summary>
     public const double WIDTH = 30;
 
     /// <summary>
-    /// collision height, in meters
+    /// collision height, in mm
     /// </summary>
     public const double HEIGHT = 12;
 

@@ -29,11 +29,7 @@ public class ExternalValve(string label, double x, double y, int orientation,
                 ? Visibility.Visible : Visibility.Hidden;
 
         if (_triangles != null)
-        {
-            if (IsOpen)
-                _triangles.Fill = !IsOpen ? Highlight ?? Brushes.DarkGray : SelrafenBrushes.Green;
-            else _triangles.Fill = SelrafenBrushes.Red;
-        }
+            _triangles.Fill = IsOpen ? SelrafenBrushes.Green : SelrafenBrushes.Red;
 
         if (!IsClosed)
         {

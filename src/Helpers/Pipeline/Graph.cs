@@ -121,10 +121,9 @@ public class Graph
             List<Path> newCandidates = [];
             foreach (Path prevPath in candidates)
             {
-                var (prevStart, prevEnd) = (start, end);
                 var visited = new HashSet<INode>(
                     prevPath.Hops.Select(h => h.Node)); // Need to check for loops at start
-                var newPaths = GetPaths(prevStart, prevEnd, visited, valid);
+                var newPaths = GetPaths(start, end, visited, valid);
                 foreach (var newPath in newPaths)
                     newCandidates.Add(new Path(
                         prevPath.Start,
@@ -257,8 +256,8 @@ public class Graph
     /// Get the nodes a user is hovering over.
     /// </summary>
     /// <param name="p">
-    /// The relative position of the mouse in px, with (0,0) being the mmtest
-    /// keepout zone point; or <c>null</c> if not hovering over the pipeline.
+    /// The relative position of the mouse in px, with (0,0) being the canvas
+    /// origin; or <c>null</c> if not hovering over the pipeline.
     /// </param>
     /// <param name="scale">The scale in px/mm</param>
     /// <returns>All the nodes the user is hovering over</returns>
@@ -266,10 +265,10 @@ public class Graph
         => p is Point val ? GetHover(val.X, val.Y, scale) : new HashSet<INode>();
 
     /// <param name="x">
-    /// X position of the mouse in px, with 0 being the mmtest keepout zone point
+    /// X position of the mouse in px, with 0 being the canvas origin
     /// </param>
     /// <param name="y">
-    /// Y position of the mouse in px, with 0 being the mmtest keepout zone point
+    /// Y position of the mouse in px, with 0 being the canvas origin
     /// </param>
     /// <param name="scale">The scale in px/mm</param>
     /// <returns>All the nodes the user is hovering over</returns>

@@ -204,19 +204,13 @@ public class PipeJoin : INode
             }
 
             rect.Points = points;
-        }
 
-        // set stroke thickness
-        if (this._rect is Polygon rc)
-        {
-            rc.StrokeThickness = 2;
-        }
+            // set stroke thickness
+            rect.StrokeThickness = 2;
 
-        //moving the rect to the right place on the Canvas
-        if (this._rect is UIElement rec)
-        {
-            rec.SetValue(Canvas.LeftProperty, (this.CenterX - SIZE / 2) * scale);
-            rec.SetValue(Canvas.TopProperty, (this.CenterY - SIZE / 2) * scale);
+            //moving the rect to the right place on the Canvas
+            rect.SetValue(Canvas.LeftProperty, (this.CenterX - SIZE / 2) * scale);
+            rect.SetValue(Canvas.TopProperty, (this.CenterY - SIZE / 2) * scale);
         }
     }
 
@@ -231,7 +225,7 @@ public class PipeJoin : INode
         // set the stroke of the pipe intersection
         if (this._rect is Polygon rect)
         {
-            rect.Stroke = isHovering ? Brushes.Black : Brushes.Black;
+            rect.Stroke = Brushes.Black;
         }
     }
 }

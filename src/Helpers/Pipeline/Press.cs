@@ -113,11 +113,7 @@ public class Press : INode, ISink
             points.Add(Graph.ToPx(this.CenterX - DIAMETER / 2 + 2 * DIAMETER / 12, this.CenterY + DIAMETER / 2 + 3 * DIAMETER / 12, scale, 0, 0, true));
             points.Add(Graph.ToPx(this.CenterX - DIAMETER / 2 - DIAMETER / 12, this.CenterY + DIAMETER / 2 + 3 * DIAMETER / 12, scale, 0, 0, true));
             frame.Points = points;
-        }
-
-        if (this._frame is Polygon frm)
-        {
-            frm.StrokeThickness = border;
+            frame.StrokeThickness = border;
         }
 
         //setting font size to 14 and width to DIAMETER
@@ -125,13 +121,10 @@ public class Press : INode, ISink
         {
             text.FontSize = 14;
             text.Width = DIAMETER * scale;
-        }
 
-        //moving text box to the right place on the Canvas
-        if (this._text is UIElement tex)
-        {
-            tex.SetValue(Canvas.LeftProperty, (this.CenterX - DIAMETER / 2) * scale);
-            tex.SetValue(Canvas.TopProperty, this.CenterY * scale - (this.CapacityLiters is not null ? 20 : 10));
+            //moving text box to the right place on the Canvas
+            text.SetValue(Canvas.LeftProperty, (this.CenterX - DIAMETER / 2) * scale);
+            text.SetValue(Canvas.TopProperty, this.CenterY * scale - (this.CapacityLiters is not null ? 20 : 10));
         }
     }
 

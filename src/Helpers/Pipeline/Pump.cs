@@ -122,25 +122,19 @@ public class Pump : INode
             points.Add(Graph.ToPx(this.CenterX, this.CenterY + DIAMETER / 2, scale, 0, -border));
             points.Add(Graph.ToPx(this.CenterX + x, this.CenterY - y, scale, -border, border / 2));
             triangle.Points = points;
-        }
 
-        // set stroke thickness
-        if (this._triangle is Polyline tria)
-        {
-            tria.StrokeThickness = border;
+            // set stroke thickness
+            triangle.StrokeThickness = border;
         }
 
         //setting font size to 14
         if (this._text is TextBlock text)
         {
             text.FontSize = 14;
-        }
 
-        //moving text box to the right place on the Canvas
-        if (this._text is UIElement tex)
-        {
-            tex.SetValue(Canvas.LeftProperty, (this.CenterX + DIAMETER / 2) * scale + 2);
-            tex.SetValue(Canvas.TopProperty, this.CenterY * scale - 10);
+            //moving text box to the right place on the Canvas
+            text.SetValue(Canvas.LeftProperty, (this.CenterX + DIAMETER / 2) * scale + 2);
+            text.SetValue(Canvas.TopProperty, this.CenterY * scale - 10);
         }
     }
 

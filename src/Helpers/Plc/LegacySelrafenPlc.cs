@@ -84,7 +84,7 @@ namespace CalveRio.Helpers.Plc
         {
             await EnsureRunning();
             var (reg0, reg1, reg2, reg3, reg4, reg5, reg6) = await ReadInputRegisters();
-            long mask = (long)reg0 | (long)reg1 << 16 | (long)reg2 << 32 | (long)reg3 << 48;
+            long mask = reg0 | (long)reg1 << 16 | (long)reg2 << 32 | (long)reg3 << 48;
             mask = (mask & 0b_0000_0001_1111_1111__1111_1111_1111_1111__1111_1111_1111_1111__1111_1111_1111_1111) | 
                 ((mask & 0b_0000_0110_0000_0000__0000_0000_0000_0000__0000_0000_0000_0000__0000_0000_0000_0000) << 1);
             var fillLevelMW1 = Int3ToFillState(reg4 & 0b111, false);

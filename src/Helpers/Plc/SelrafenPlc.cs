@@ -369,8 +369,8 @@ public class SelrafenPlc : IDisposable
             if (State.MW1_Stirrer_IsActive)
             {
                 if (State.MW1_FillLevel == FillState.Empty ||
-                    (int)LastState.MW1_FillLevel >= (int)AutoStirrer &&
-                     (int)State.MW1_FillLevel < (int)AutoStirrer)
+                    LastState.MW1_FillLevel >= AutoStirrer &&
+                     State.MW1_FillLevel < AutoStirrer)
                 {
                     StopStirrerMW1();
                 }
@@ -383,8 +383,8 @@ public class SelrafenPlc : IDisposable
             if (State.MW2_Stirrer_IsActive)
             {
                 if (State.MW2_FillLevel == FillState.Empty ||
-                    (int)LastState.MW2_FillLevel >= (int)AutoStirrer &&
-                     (int)State.MW2_FillLevel < (int)AutoStirrer)
+                    LastState.MW2_FillLevel >= AutoStirrer &&
+                     State.MW2_FillLevel < AutoStirrer)
                 {
                     StopStirrerMW2();
                 }

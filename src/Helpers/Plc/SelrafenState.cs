@@ -163,20 +163,20 @@ public readonly record struct SelrafenState {
 		OpenValves = sensors.Take(Plc.ConsiderLastSensorsOpen).Aggregate(-1L, (m, s) => m & ~s.PressureSensors);
 		ClosedValves = sensors.Take(Plc.ConsiderLastSensorsClose).Aggregate(-1L, (m, s) => m & s.PressureSensors);
 
-		MW1_FillLevel = (FillState) (sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW1).Distinct().ToArray() switch {
-			var a when a.Contains(FillState.Invalid) => -1,
-			var a when a is [FillState.Empty] => (int) a[0],
-			var a when a is [_] => (int) a[0] + 1,
-			var a when a.Length >= 2 => (int) a[0] > (int) a[1] ? (int) a[0] : (int) a[1],
-			_ => 0
-		});
-		MW2_FillLevel = (FillState) (sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW2).Distinct().ToArray() switch {
-			var a when a.Contains(FillState.Invalid) => -1,
-			var a when a is [FillState.Empty] => (int) a[0],
-			var a when a is [_] => (int) a[0] + 1,
-			var a when a.Length >= 2 => (int) a[0] > (int) a[1] ? (int) a[0] : (int) a[1],
-			_ => 0
-		});
+		MW1_FillLevel = sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW1).Distinct().ToArray() switch {
+			var a when a.Contains(FillState.Invalid) => FillState.Invalid,
+			var a when a is [FillState.Empty] => a[0],
+			var a when a is [_] => a[0] + 1,
+			var a when a.Length >= 2 => a[0] > a[1] ? a[0] : a[1],
+			_ => FillState.Unknown
+		};
+		MW2_FillLevel = sensors.Take(Plc.ConsiderLastSensorsMW).Select(s => s.FillLevelMW2).Distinct().ToArray() switch {
+			var a when a.Contains(FillState.Invalid) => FillState.Invalid,
+			var a when a is [FillState.Empty] => a[0],
+			var a when a is [_] => a[0] + 1,
+			var a when a.Length >= 2 => a[0] > a[1] ? a[0] : a[1],
+			_ => FillState.Unknown
+		};
 
 		MP1_WantsPathClearance = WantsPathClearance(this, Paths.mp1);
 		MP2_WantsPathClearance = WantsPathClearance(this, Paths.mp2);
