@@ -58,6 +58,8 @@ namespace CalveRio
 
         private void OnClosed(object? sender, EventArgs evt)
         {
+            if (App.Plant != null)
+                App.Plant.Update -= OnUpdate;
             foreach (object window in Application.Current.Windows)
             {
                 if (window is PlantSchemeWindow plantSchemeWindow)

@@ -561,7 +561,7 @@ namespace CalveRio.Helpers
 				}
 				else
 				{
-					freePath = Graph.GetFreePath(new INode[] { source, sink }, true);
+					freePath = Graph.GetFreePath(node != null ? new INode[] { source, node, sink } : new INode[] { source, sink }, true);
 
 					bool path = freePath != null;
 

@@ -150,7 +150,7 @@ public class Xbe24Keyboard : IDisposable, PIEDataHandler, PIEErrorHandler
 	public void SetBacklight(LedBank bank, Color color)
 	{
 		SendCommand(0xa6, [(byte)bank, color.R, color.G, color.B]);
-		for (int i = 0; i < LastStates.Length; i++)
+		for (int i = (int)bank; i < LastStates.Length; i += 2)
 		{
 			LastStates[i] = (color, false);
 		}

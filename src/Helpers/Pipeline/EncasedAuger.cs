@@ -84,8 +84,9 @@ public class EncasedAuger(string label, double x, double y, Func<bool> cbActive,
 
     public bool IsInside(double x, double y)
     {
-        var d = Math.Sqrt(Math.Pow(CenterX - x, 2) + Math.Pow(CenterY - y, 2));
-        return d <= WIDTH / 2;
+        var a = Angle * Math.PI / 180;
+        return Math.Abs((x - CenterX) * Math.Cos(a) + (y - CenterY) * Math.Sin(a)) <= WIDTH / 2
+            && Math.Abs((y - CenterY) * Math.Cos(a) - (x - CenterX) * Math.Sin(a)) <= HEIGHT / 2;
     }
 
     public void Update(bool isHovering, bool isPressed)

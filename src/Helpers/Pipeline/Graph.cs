@@ -122,7 +122,7 @@ public class Graph
             foreach (Path prevPath in candidates)
             {
                 var visited = new HashSet<INode>(
-                    prevPath.Hops.Select(h => h.Node)); // Need to check for loops at start
+                    [prevPath.Start, .. prevPath.Hops.Select(h => h.Node)]); // Need to check for loops at start
                 var newPaths = GetPaths(start, end, visited, valid);
                 foreach (var newPath in newPaths)
                     newCandidates.Add(new Path(
